@@ -45,11 +45,11 @@ namespace EncryptDecryptStream1
         public const Int32 CRYPT_ACQUIRE_SILENT_FLAG = 0X00000040;
 
         /// <summary>
-        /// Declared as a class, so passing it by ref marshals a pointer to a pointer. The delegate
-        /// field is marshalled as a native function pointer.
+        /// Declared as a struct, so passing it by ref marshals a pointer to the structure itself. The
+        /// delegate field is marshalled as a native function pointer.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public class CMSG_STREAM_INFO
+        public struct CMSG_STREAM_INFO
         {
             public UInt32 cbContent;
             /// <summary>
