@@ -87,6 +87,7 @@ namespace EncryptDecryptStream1
         {
             Win32.CMSG_ENVELOPED_ENCODE_INFO Enveloped_Info;
             Win32.CMSG_STREAM_INFO StreamInfo;
+            Win32.PFN_CMSG_STREAM_OUTPUT streamOutput = null;
             Win32.CERT_CONTEXT[] array_ccontext = null;
 
             IntPtr ptrProvHandle = IntPtr.Zero;
@@ -152,7 +153,8 @@ namespace EncryptDecryptStream1
                 // Получение хендла на контейнер -> ptrProvHandle
                 gostkey = (Gost3410CryptoServiceProvider)certsCollection[0].PrivateKey;
                 // Flags 0 opens the named container with the provider type taken from the key.
-                bResult = Win32.CryptAcquireContext(
+                // A recipient certificate without a private key here has no container to open.
+                bResult = (gostkey == null) || Win32.CryptAcquireContext(
                     ref ptrProvHandle,
                     gostkey.CspKeyContainerInfo.KeyContainerName,
                     null,
@@ -189,15 +191,18 @@ namespace EncryptDecryptStream1
                 Enveloped_Info.rgpRecipients = certArray; //Массив сертификатов.
 
                 // A marshalled copy of the structure is made here, but the call below passes
-                // Enveloped_Info by ref instead.
+                // Enveloped_Info by ref instead, so the copy is freed at once.
                 IntPtr ptrEnveloped_Info = Marshal.AllocHGlobal(Marshal.SizeOf(Enveloped_Info));
                 Marshal.StructureToPtr(Enveloped_Info, ptrEnveloped_Info, false);
+                Marshal.DestroyStructure(ptrEnveloped_Info, typeof(Win32.CMSG_ENVELOPED_ENCODE_INFO));
+                Marshal.FreeHGlobal(ptrEnveloped_Info);
 
                 // cbContent holds the total length, which selects definite-length streaming
-                // encoding. The delegate passed here must stay reachable until the message is
-                // closed.
+                // encoding. The delegate passed here is kept reachable by GC.KeepAlive in the
+                // finally block, after the message is closed.
+                streamOutput = new Win32.PFN_CMSG_STREAM_OUTPUT(StreamOutputCallback);
                 StreamInfo = new Win32.CMSG_STREAM_INFO((uint)size,
-                new Win32.PFN_CMSG_STREAM_OUTPUT(StreamOutputCallback), IntPtr.Zero);
+                streamOutput, IntPtr.Zero);
 
                 // size is an Int32, so this branch is never taken.
                 if (size > int.MaxValue) StreamInfo.cbContent = UInt32.MaxValue;
@@ -230,8 +235,9 @@ namespace EncryptDecryptStream1
                 int cbChunk = (size < 102400000) ? size : 102400000;  // Chunk size if multiple updates called.
 
                 //---------------------------------------------------------------
-                // Loop through the file to encrypt a little at a time.
-                while (iSize > 0)
+                // Loop through the file to encrypt a little at a time. An empty file still gets
+                // one final update, so the envelope is written.
+                do
                 {
                     // Add the next chunk of the inFile contents to the message.
                     bResult = Win32.CryptMsgUpdate(
@@ -259,7 +265,7 @@ namespace EncryptDecryptStream1
                     {
                         cbChunk = iSize;
                     }
-                }
+                } while (iSize > 0);
             }
             finally
             {
@@ -280,9 +286,13 @@ namespace EncryptDecryptStream1
                     Marshal.FreeHGlobal(hEncryptedMessage);
                 if (!ptrProvHandle.Equals(IntPtr.Zero))
                     Win32.CryptReleaseContext(ptrProvHandle, 0);
-                // The message is closed last, after the provider is released.
+                // The message is closed after the provider is released, and before the
+                // recipient array that it was opened with is freed.
                 if (!ptrMsg.Equals(IntPtr.Zero))
                     Win32.CryptMsgClose(ptrMsg);
+                if (!certArray.Equals(IntPtr.Zero))
+                    Marshal.FreeHGlobal(certArray);
+                GC.KeepAlive(streamOutput);
             }
         }
         #endregion

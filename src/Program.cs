@@ -38,11 +38,12 @@ namespace EncryptDecryptStream1
                                                                         "Выбор секретного ключа по сертификату",
                                                                         "Выберите сертификат соответствующий Вашему секретному ключу.",
                                                                         X509SelectionFlag.MultiSelection);
+            certStore.Close();
 
             if (collection.Count == 0)
             {
-                // Cancelling or picking nothing yields null. CMS.Encrypt then fails on
-                // certsCollection.Count, and the catch below shows that exception.
+                // Cancelling or picking nothing yields null. Encrypt then stops before it opens
+                // either file.
                 return null;
             }
 
@@ -70,7 +71,9 @@ namespace EncryptDecryptStream1
                 // opened in GetSignerCertCollection.
                 certStore.Open(OpenFlags.MaxAllowed);
                 receiverCerts = GetSignerCertCollection();
-                inCounter = File.Open(sSourceFilePath, FileMode.Open);
+                if (receiverCerts == null)
+                    return;
+                inCounter = File.OpenRead(sSourceFilePath);
                 // File.Create truncates any existing output before encryption starts, so a failure
                 // leaves a partial or empty file.
                 outCounter = File.Create(sEncodedFilePath);

@@ -194,6 +194,11 @@ namespace EncryptDecryptStream1
         {
             public int dwIdChoice;
             public Win32.BLOB IssuerSerialNumberOrKeyIdOrHashId;
+            /// <summary>
+            /// The union is as large as its biggest member, CERT_ISSUER_SERIAL_NUMBER: the issuer
+            /// blob above, then this serial number blob. KeyId and HashId use the first blob only.
+            /// </summary>
+            public Win32.BLOB SerialNumber;
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

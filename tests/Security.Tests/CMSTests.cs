@@ -53,5 +53,13 @@ namespace Security.Tests
             Assert.False(outFile.CanWrite);
             Assert.Equal(new byte[] { 10, 20, 30, 40, 50 }, File.ReadAllBytes(outPath));
         }
+
+        [Fact]
+        public void SignerIdHoldsIssuerAndSerialNumberBlobs()
+        {
+            // CERT_ID is a DWORD, padded to pointer alignment, and a union whose largest member,
+            // CERT_ISSUER_SERIAL_NUMBER, is two blobs; the signer fields after it rest on that size.
+            Assert.Equal(IntPtr.Size + 2 * Marshal.SizeOf(typeof(Win32.BLOB)), Marshal.SizeOf(typeof(Win32.CERT_ID)));
+        }
     }
 }
