@@ -18,7 +18,7 @@ namespace Security.Tests
             FileStream inFile = File.Open(inPath, FileMode.Open);
             FileStream outFile = File.Create(outPath);
 
-            // null is what Program.GetSignerCertCollection returns when nothing is picked.
+            // A failure inside Encrypt, here a null collection, must still close both streams.
             Assert.Throws<NullReferenceException>(() => new CMS().Encrypt(null, inFile, outFile));
 
             Assert.False(inFile.CanRead);
