@@ -102,9 +102,9 @@ namespace EncryptDecryptStream1
 
             Gost28147CryptoServiceProvider simpleKey = new Gost28147CryptoServiceProvider();
 
-            BinaryReader bstr = null;
+            BinaryReader reader = null;
 
-            GCHandle hMsg = new GCHandle();
+            GCHandle hBlob = new GCHandle();
 
             IntPtr pReserved = IntPtr.Zero;
             IntPtr pReserved1 = IntPtr.Zero;
@@ -120,8 +120,8 @@ namespace EncryptDecryptStream1
                 // Casting to Int32 limits the input to int.MaxValue bytes. The whole file is read
                 // into memory in one call.
                 size = (Int32)inFile.Length;
-                bstr = new BinaryReader(inFile);
-                byte[] blob = bstr.ReadBytes(size);
+                reader = new BinaryReader(inFile);
+                byte[] blob = reader.ReadBytes(size);
                 // The callback writes through this field, so it must be set before
                 // CryptMsgOpenToEncode registers the callback.
                 m_callbackFile = outFile;
@@ -226,8 +226,8 @@ namespace EncryptDecryptStream1
                 }
 
                 //добавление данных.
-                hMsg = GCHandle.Alloc(blob, GCHandleType.Pinned);
-                IntPtr pbContent = hMsg.AddrOfPinnedObject();
+                hBlob = GCHandle.Alloc(blob, GCHandleType.Pinned);
+                IntPtr pbContent = hBlob.AddrOfPinnedObject();
 
                 int iSize = (int)size;
                 // Chunk size is capped at 102400000 bytes. For a 250000000-byte file the chunks
@@ -269,11 +269,11 @@ namespace EncryptDecryptStream1
             }
             finally
             {
-                if (hMsg.IsAllocated)
-                    hMsg.Free();
+                if (hBlob.IsAllocated)
+                    hBlob.Free();
 
-                if (bstr != null)
-                    bstr.Close();
+                if (reader != null)
+                    reader.Close();
 
                 // Non-null here only when encoding did not reach the final callback, for example
                 // after an exception.

@@ -59,8 +59,8 @@ namespace EncryptDecryptStream1
         {
             X509Store certStore = null;
             X509Certificate2Collection receiverCerts = null;
-            FileStream inCounter = null;
-            FileStream outCounter = null;
+            FileStream inFile = null;
+            FileStream outFile = null;
             CMS EnCoder = null;
 
             try
@@ -73,13 +73,13 @@ namespace EncryptDecryptStream1
                 receiverCerts = GetSignerCertCollection();
                 if (receiverCerts == null)
                     return;
-                inCounter = File.OpenRead(sSourceFilePath);
+                inFile = File.OpenRead(sSourceFilePath);
                 // File.Create truncates any existing output before encryption starts, so a failure
                 // leaves a partial or empty file.
-                outCounter = File.Create(sEncodedFilePath);
+                outFile = File.Create(sEncodedFilePath);
 
                 EnCoder = new CMS();
-                EnCoder.Encrypt(receiverCerts, inCounter, outCounter);
+                EnCoder.Encrypt(receiverCerts, inFile, outFile);
                 MessageBox.Show("Sucess!!!");
             }
             catch (Exception e)
@@ -102,16 +102,16 @@ namespace EncryptDecryptStream1
                     certStore.Close();
                 }
 
-                if (inCounter != null)
+                if (inFile != null)
                 {
-                    inCounter.Close();
+                    inFile.Close();
                 }
 
                 // The output stream may already be closed by the callback. Closing a FileStream
                 // twice does not throw.
-                if (outCounter != null)
+                if (outFile != null)
                 {
-                    outCounter.Close();
+                    outFile.Close();
                 }
             }
         }
