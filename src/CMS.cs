@@ -177,7 +177,7 @@ namespace EncryptDecryptStream1
                 Enveloped_Info.cbSize = (uint)Marshal.SizeOf(Enveloped_Info);
                 // A zero provider handle here leaves the choice of provider to CryptoAPI, not the
                 // ptrProvHandle acquired above.
-                Enveloped_Info.hCryptProv = new IntPtr(0);
+                Enveloped_Info.hCryptProv = IntPtr.Zero;
                 Enveloped_Info.ContentEncryptionAlgorithm.pszObjId = Win32.szOID_CP_GOST_GOST89; //The OID of the encryption algorithm to be used.
                 // One recipient per selected certificate. rgpRecipients must hold exactly this
                 // many CERT_INFO pointers.
@@ -211,13 +211,13 @@ namespace EncryptDecryptStream1
                 //Открываем сообщение для записи инфы
                 //Открытие сообщения
                 ptrMsg = Win32.CryptMsgOpenToEncode(
-                    0x00010001,
+                    Win32.PKCS_7_ASN_ENCODING | Win32.X509_ASN_ENCODING,
                     0,                                   //No message flags
-                    3,                                 //CMSG_ENVELOPED
+                    Win32.CMSG_ENVELOPED,
                     ref Enveloped_Info,                  //The CMSG_ENVELOPED_ENCODE_INFO structure
                     null,                                //RSA Data content OID
                     ref StreamInfo);
-                if (ptrMsg.Equals((IntPtr)0))
+                if (ptrMsg.Equals(IntPtr.Zero))
                 {
                     Exception ex = new Exception(
                       "CryptMsgOpenToEncode error #" + Marshal.GetLastWin32Error().ToString(),
