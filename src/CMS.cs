@@ -106,12 +106,6 @@ namespace EncryptDecryptStream1
 
             GCHandle hBlob = new GCHandle();
 
-            IntPtr pReserved = IntPtr.Zero;
-            IntPtr pReserved1 = IntPtr.Zero;
-            IntPtr pReserved2 = IntPtr.Zero;
-            IntPtr pReserved3 = IntPtr.Zero;
-            IntPtr hEncryptedMessage = IntPtr.Zero;
-
             Int32 size = 0;
             bool bResult = false;
             try
@@ -164,10 +158,9 @@ namespace EncryptDecryptStream1
                 {
                     // GetLastWin32Error is read right after the failed call so that it reports
                     // that call's error.
-                    Exception ex = new Exception(
+                    throw new Exception(
                       "CryptAcquireContext error #" + Marshal.GetLastWin32Error().ToString(),
                       new Win32Exception(Marshal.GetLastWin32Error()));
-                    throw ex;
                 }
 
                 //CMSG_ENVELOPED_ENCODE_INFO
@@ -189,13 +182,6 @@ namespace EncryptDecryptStream1
                 Marshal.Copy(pCertInfo, 0, certArray, pCertInfo.Length);
 
                 Enveloped_Info.rgpRecipients = certArray; //Массив сертификатов.
-
-                // A marshalled copy of the structure is made here, but the call below passes
-                // Enveloped_Info by ref instead, so the copy is freed at once.
-                IntPtr ptrEnveloped_Info = Marshal.AllocHGlobal(Marshal.SizeOf(Enveloped_Info));
-                Marshal.StructureToPtr(Enveloped_Info, ptrEnveloped_Info, false);
-                Marshal.DestroyStructure(ptrEnveloped_Info, typeof(Win32.CMSG_ENVELOPED_ENCODE_INFO));
-                Marshal.FreeHGlobal(ptrEnveloped_Info);
 
                 // cbContent holds the total length, which selects definite-length streaming
                 // encoding. The delegate passed here is kept reachable by GC.KeepAlive in the
@@ -219,17 +205,16 @@ namespace EncryptDecryptStream1
                     ref StreamInfo);
                 if (ptrMsg.Equals(IntPtr.Zero))
                 {
-                    Exception ex = new Exception(
+                    throw new Exception(
                       "CryptMsgOpenToEncode error #" + Marshal.GetLastWin32Error().ToString(),
                       new Win32Exception(Marshal.GetLastWin32Error()));
-                    throw ex;
                 }
 
                 //добавление данных.
                 hBlob = GCHandle.Alloc(blob, GCHandleType.Pinned);
                 IntPtr pbContent = hBlob.AddrOfPinnedObject();
 
-                int iSize = (int)size;
+                int iSize = size;
                 // Chunk size is capped at 102400000 bytes. For a 250000000-byte file the chunks
                 // are 102400000, 102400000 and 45200000, and fFinal is true only on the last.
                 int cbChunk = (size < 102400000) ? size : 102400000;  // Chunk size if multiple updates called.
@@ -250,10 +235,9 @@ namespace EncryptDecryptStream1
                         );
                     if (!bResult)
                     {
-                        Exception ex = new Exception(
+                        throw new Exception(
                             "CryptMsgUpdate error #" + Marshal.GetLastWin32Error().ToString(),
                             new Win32Exception(Marshal.GetLastWin32Error()));
-                        throw ex;
                     }
 
                     //Чтение следующей записи из неуправляемого буфера.
@@ -280,10 +264,6 @@ namespace EncryptDecryptStream1
                 if (m_callbackFile != null)
                     m_callbackFile.Close();
 
-                if (!pReserved1.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(pReserved1);
-                if (!hEncryptedMessage.Equals(IntPtr.Zero))
-                    Marshal.FreeHGlobal(hEncryptedMessage);
                 if (!ptrProvHandle.Equals(IntPtr.Zero))
                     Win32.CryptReleaseContext(ptrProvHandle, 0);
                 // The message is closed after the provider is released, and before the
